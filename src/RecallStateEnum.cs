@@ -1,0 +1,10 @@
+namespace IXVEVO.BRCU
+{
+    public enum RecallStateEnum
+    {
+        Unknown,
+        Recall,
+        NoRecall,
+        Recalled
+    }
+}
