@@ -133,7 +133,7 @@ namespace IXVEVO.BRCU
             return jPEG;
         }
 
-        private string GetBatteryAPIUrlFromRegistry()
+        internal string GetBatteryAPIUrlFromRegistry()
         {
             string apiUrl = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\MellaDor\HPBRCU", "TestURL", null);
             if (apiUrl == null)
