@@ -150,9 +150,11 @@ namespace IXVEVO.BRCU
             try
             {
                 string redirectorAdditionalUrl = "?Context=HPBatteryValidationProgram";
-                WebClient client = new WebClient();
-                string content = client.DownloadString(RedirectorUrl + redirectorAdditionalUrl);
-                client.Dispose();
+                string content;
+                using (WebClient client = new WebClient())
+                {
+                    content = client.DownloadString(RedirectorUrl + redirectorAdditionalUrl);
+                }
                 if (!string.IsNullOrEmpty(content))
                 {
                     string string1 = "var redirectUrl = '";
@@ -276,7 +278,7 @@ namespace IXVEVO.BRCU
                         AppendSystemParameters(sysInfo, ref priResp);
 
                         sysInfo.PrimaryBattery.OrderReplacementURL = priResp.orderingUrl;
-                        sysInfo.PrimaryBattery.RecallState = map[priResp.statusCode];
+                        sysInfo.PrimaryBattery.RecallState = map.ContainsKey(priResp.statusCode ?? "") ? map[priResp.statusCode] : RecallStateEnum.Unknown;
                         sysInfo.PrimaryBattery.ProgramEndDate = null;
 
                         if (DateTime.TryParse(priResp.prgEndDate, out prgEndDate))
@@ -289,7 +291,7 @@ namespace IXVEVO.BRCU
                         AppendSystemParameters(sysInfo, ref secResp);
 
                         sysInfo.SecondaryBattery.OrderReplacementURL = secResp.orderingUrl;
-                        sysInfo.SecondaryBattery.RecallState = map[secResp.statusCode];
+                        sysInfo.SecondaryBattery.RecallState = map.ContainsKey(secResp.statusCode ?? "") ? map[secResp.statusCode] : RecallStateEnum.Unknown;
                         sysInfo.SecondaryBattery.ProgramEndDate = null;
 
                         if (DateTime.TryParse(secResp.prgEndDate, out prgEndDate))

@@ -80,11 +80,14 @@ namespace IXVEVO.BRCU.Tests
         }
 
         [Fact]
-        public void GetBatteryStatus_FailsOnAnUnknownStatusCode()
+        public void GetBatteryStatus_GivesUnknownForAnUnmappedStatusCode()
         {
-            SystemInfo unit = TestUnit("6CCCC0003C", null);
+            SystemInfo unit = TestUnit("6CCCC0003C", "6CBBB0002B");
 
-            Assert.False(new WebServices(app).GetBatteryStatus(ref unit));
+            Assert.True(new WebServices(app).GetBatteryStatus(ref unit));
+            Assert.Equal(RecallStateEnum.Unknown, unit.PrimaryBattery.RecallState);
+            Assert.Equal(RecallStateEnum.NoRecall, unit.SecondaryBattery.RecallState);
+            Assert.NotNull(unit.DateChecked);
         }
 
         [Fact]
