@@ -327,12 +327,12 @@ namespace IXVEVO.BRCU
 
         public string Encrypt(string clearText)
         {
-            string passwod = Encoding.UTF8.GetString(SerializeHelper.GetTokenSignature());
+            string password = Encoding.UTF8.GetString(SerializeHelper.GetTokenSignature());
             byte[] clearBytes = Encoding.Unicode.GetBytes(clearText);
 
             using (Aes encryptor = Aes.Create())
             {
-                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(passwod, Encoding.UTF8.GetBytes("<SALT_PLACEHOLDER>"));
+                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes("<SALT_PLACEHOLDER>"));
                 encryptor.Key = pdb.GetBytes(32);
                 encryptor.IV = pdb.GetBytes(16);
                 using (MemoryStream ms = new MemoryStream())
@@ -352,12 +352,12 @@ namespace IXVEVO.BRCU
         {
             try
             {
-                string passwod = "<DECRYPT_PASSWORD_PLACEHOLDER>";
+                string password = "<DECRYPT_PASSWORD_PLACEHOLDER>";
                 cipherText = cipherText.Replace(" ", "+");
                 byte[] cipherBytes = Convert.FromBase64String(cipherText);
                 using (Aes encryptor = Aes.Create())
                 {
-                    Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(passwod, Encoding.UTF8.GetBytes("<SALT_PLACEHOLDER>"));
+                    Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes("<SALT_PLACEHOLDER>"));
                     encryptor.Key = pdb.GetBytes(32);
                     encryptor.IV = pdb.GetBytes(16);
                     using (MemoryStream ms = new MemoryStream())
