@@ -234,9 +234,9 @@ namespace IXVEVO.BRCU
 
                 var jwtString = GetEncodedParameters(sysInfo);
 
-                string apyBatteryUrlParams = "=" + jwtString;
+                string apiBatteryUrlParams = "=" + jwtString;
                 
-                var batteriesResponse = SerializeHelper.GetResponse<JWTAllBatteriesStatusResponse>(RunWebServiceRequest(apiURL, apyBatteryUrlParams, 30000, "application/x-www-form-urlencoded; charset=UTF-8"));
+                var batteriesResponse = SerializeHelper.GetResponse<JWTAllBatteriesStatusResponse>(RunWebServiceRequest(apiURL, apiBatteryUrlParams, 30000, "application/x-www-form-urlencoded; charset=UTF-8"));
 
                 success = SetResponseProperties(ref sysInfo, batteriesResponse.ctnumbers);
             }
