@@ -157,14 +157,14 @@ namespace IXVEVO.BRCU
                 }
                 if (!string.IsNullOrEmpty(content))
                 {
-                    string string1 = "var redirectUrl = '";
-                    string string2 = @"';</script>";
+                    string startMarker = "var redirectUrl = '";
+                    string endMarker = @"';</script>";
 
-                    int start = content.IndexOf(string1);
+                    int start = content.IndexOf(startMarker);
                     if (start > 0)
                     {
-                        start += string1.Length;
-                        int end = content.IndexOf(string2, start);
+                        start += startMarker.Length;
+                        int end = content.IndexOf(endMarker, start);
                         apiURL = content.Substring(start, end - start);
                     }
                 }
