@@ -114,7 +114,7 @@ namespace IXVEVO.BRCU
 
         internal string GetProductImageFileFromPIDS(string productNumber)
         {
-            string jPEG = null;
+            string imageFileUri = null;
 
             try
             {
@@ -122,7 +122,7 @@ namespace IXVEVO.BRCU
                 
                 if (!string.IsNullOrEmpty(imageUri))
                 {
-                    jPEG = RunWebServiceRequest(imageUri, "", 15000, null);
+                    imageFileUri = RunWebServiceRequest(imageUri, "", 15000, null);
                 }
             }
             catch (Exception e)
@@ -130,7 +130,7 @@ namespace IXVEVO.BRCU
                 currentApp.ErrorLogger.Log("GetProductImageFileFromPID", e);
             }
 
-            return jPEG;
+            return imageFileUri;
         }
 
         internal string GetBatteryAPIUrlFromRegistry()
