@@ -40,7 +40,7 @@ namespace IXVEVO.BRCU
                     invalidArguments = true;
                     string exeName = "HPBRCU.exe";
                     MessageBox.Show(exeName + " -s " + _localization.Dictionary["SilentModeVersion"] + "\n\n" + exeName + " " + _localization.Dictionary["GUIVersion"],
-                        _localization.Dictionary["AppUsage"].ToString(),
+                        _localization.Dictionary["AppUsage"],
                         MessageBoxButton.OK,
                         MessageBoxImage.Exclamation);
                 }

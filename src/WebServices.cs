@@ -242,7 +242,7 @@ namespace IXVEVO.BRCU
             }
             catch (Exception e)
             {
-                sysInfo.WebxStatus = currentApp.TranslatedMessages.Dictionary["lblWebServiceUnavailable"].ToString();
+                sysInfo.WebxStatus = currentApp.TranslatedMessages.Dictionary["lblWebServiceUnavailable"];
 
                 success = false;
                 currentApp.ErrorLogger.Log("GetBatteryStatus", e);
